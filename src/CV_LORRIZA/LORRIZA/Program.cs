@@ -455,7 +455,7 @@ namespace CV_LORRIZA
 				// test DBF
 				if (serv_tryb == "VFP")
 				{
-					string obvavan_db = mgz_path + "\\MGZ.DBC";
+					string obvavan_db = Path.Combine(mgz_path, "MGZ.DBC");
 					if (File.Exists(obvavan_db))
 					{
 						OleDbConnection O_Connection_mgz = new OleDbConnection("Provider=VFPOLEDB.1;Data Source=" + obvavan_db);
@@ -593,7 +593,7 @@ namespace CV_LORRIZA
 						Cqry += "FROM SRV_ZLECENIA tz ";
 						Cqry += "LEFT JOIN SRV_POJAZDY tp ON tp.pozycja=tz.pozycja ";
 						Cqry += "LEFT JOIN CV_PRA tpr ON tpr.kod=" + req_prac + " ";
-						Cqry += "LEFT JOIN MGZ_DEPOZYTY td ON td.kod_prod=(SELECT kod_prod FROM MGZ_DEPOZYTY WHERE BINARY kod_prod=BINARY tp.nr_rej AND status='AKT' ORDER BY dep_id DESC LIMIT 1) ";
+						Cqry += "LEFT JOIN MGZ_DEPOZYTY td ON td.dep_id=(SELECT dep_id FROM MGZ_DEPOZYTY WHERE BINARY kod_prod=BINARY tp.nr_rej AND status='AKT' ORDER BY dep_id DESC LIMIT 1) ";
 						Cqry += "WHERE tz.zlecenie=" + Convert.ToInt32(req_typ_det) + " ";
 						break;
 					case "NUM.REJ.":
@@ -607,7 +607,7 @@ namespace CV_LORRIZA
 						Cqry += "FROM SRV_POJAZDY tp ";
 						Cqry += "LEFT JOIN SRV_ZLECENIA tz ON tz.zlecenie=(SELECT zlecenie FROM SRV_ZLECENIA WHERE pozycja=tp.pozycja AND status='N' ORDER BY zlecenie DESC LIMIT 1) ";
 						Cqry += "LEFT JOIN CV_PRA tpr ON tpr.kod=" + req_prac + " ";
-						Cqry += "LEFT JOIN MGZ_DEPOZYTY td ON td.kod_prod=(SELECT kod_prod FROM MGZ_DEPOZYTY WHERE BINARY kod_prod=BINARY tp.nr_rej AND status='AKT' ORDER BY dep_id DESC LIMIT 1) ";
+						Cqry += "LEFT JOIN MGZ_DEPOZYTY td ON td.dep_id=(SELECT dep_id FROM MGZ_DEPOZYTY WHERE BINARY kod_prod=BINARY tp.nr_rej AND status='AKT' ORDER BY dep_id DESC LIMIT 1) ";
 						if (parm_nrr.Length >= 2 && parm_nrr[1].Length > 0)
 						{
 							Cqry += "WHERE tp.nr_nadwoz=@val LIMIT 1";
@@ -3118,7 +3118,7 @@ namespace CV_LORRIZA
 				di.Create();
 			}
 			string fname_cont = "trace_lorriza_" + DateTime.Now.ToString("yyyyMMdd") + ".txt";
-			string full_fname = path + "\\" + fname_cont;
+			string full_fname = Path.Combine(path, fname_cont);
 			// format
 			tx = "[" + ver + "] " + DateTime.Now.ToString() + " - " + tx + Environment.NewLine;
 			// if not exists

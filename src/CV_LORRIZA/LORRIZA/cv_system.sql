@@ -1,0 +1,186 @@
+-- Baza CV_SYSTEM w najprostszej postaci: tabele i kolumny, których używają zapytania Program.cs
+CREATE TABLE CV_PARAMS (
+	kod INT NOT NULL DEFAULT 0,
+	klucz VARCHAR(40) NOT NULL DEFAULT '',
+	wartosc VARCHAR(250) NOT NULL DEFAULT ''
+);
+-- get_par: kolumny rek_par (sq_* nadpisuje program wartościami z cv_opc.xml)
+INSERT INTO CV_PARAMS (kod, klucz, wartosc) VALUES
+	(0, 'check_imei', 'TAK'),
+	(0, 'ftp_server', ''), (0, 'ftp_user', ''), (0, 'ftp_pass', ''), (0, 'ftp_folder', ''),
+	(0, 'sq_name', ''), (0, 'sq_port', ''), (0, 'sq_baza', ''), (0, 'sq_user', ''), (0, 'sq_pass', ''),
+	(0, 'sq_name_bis', ''), (0, 'sq_port_bis', ''), (0, 'sq_baza_bis', ''), (0, 'sq_user_bis', ''), (0, 'sq_pass_bis', '');
+
+CREATE TABLE CV_PRA (
+	kod INT NOT NULL PRIMARY KEY,
+	imie VARCHAR(40) NOT NULL DEFAULT '',
+	nazwisko VARCHAR(60) NOT NULL DEFAULT '',
+	mac_imei VARCHAR(40) NOT NULL DEFAULT '',
+	smart_perm CHAR(1) NOT NULL DEFAULT '',
+	mechanik_SRV CHAR(1) NOT NULL DEFAULT '',
+	archiw CHAR(1) NOT NULL DEFAULT ''
+);
+
+CREATE TABLE CV_ODB (
+	kod INT NOT NULL PRIMARY KEY,
+	nazwa_1 VARCHAR(60) NOT NULL DEFAULT '',
+	nazwa_2 VARCHAR(60) NOT NULL DEFAULT '',
+	nazwa_3 VARCHAR(60) NOT NULL DEFAULT '',
+	nazwa_4 VARCHAR(60) NOT NULL DEFAULT ''
+);
+
+CREATE TABLE CV_CHATS (
+	time_rej DATETIME NULL,
+	nadawca INT NOT NULL DEFAULT 0,
+	grupa VARCHAR(20) NOT NULL DEFAULT '',
+	adresat INT NOT NULL DEFAULT 0,
+	tresc TEXT,
+	time_rec DATETIME NULL,
+	zrodlo VARCHAR(20) NOT NULL DEFAULT '',
+	zlecenie INT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE CV_PRA_TOK (
+	rok INT NOT NULL DEFAULT 0,
+	miesiac INT NOT NULL DEFAULT 0,
+	kod INT NOT NULL DEFAULT 0,
+	stawka VARCHAR(20) NOT NULL DEFAULT '',
+	wskaznik DECIMAL(12,2) NOT NULL DEFAULT 0,
+	rbg DECIMAL(12,3) NOT NULL DEFAULT 0,
+	kwota DECIMAL(12,2) NOT NULL DEFAULT 0,
+	udzial DECIMAL(12,2) NOT NULL DEFAULT 0
+);
+
+CREATE TABLE SRV_POJAZDY (
+	pozycja INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+	marka VARCHAR(40) NOT NULL DEFAULT '',
+	model VARCHAR(40) NOT NULL DEFAULT '',
+	wersja VARCHAR(40) NOT NULL DEFAULT '',
+	nr_nadwoz VARCHAR(20) NOT NULL DEFAULT '',
+	nr_rej VARCHAR(20) NOT NULL DEFAULT '',
+	wlasciciel INT NOT NULL DEFAULT 0,
+	time_rej DATETIME NULL,
+	prac_rej INT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE SRV_ZLECENIA (
+	zlecenie INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+	pozycja INT NOT NULL DEFAULT 0,
+	nr_rej VARCHAR(20) NOT NULL DEFAULT '',
+	data DATE NULL,
+	typ_zlec VARCHAR(10) NOT NULL DEFAULT '',
+	sub_zlec VARCHAR(10) NOT NULL DEFAULT '',
+	licznik INT NOT NULL DEFAULT 0,
+	paliwo INT NOT NULL DEFAULT 0,
+	uwagi TEXT,
+	serwis INT NOT NULL DEFAULT 0,
+	status CHAR(1) NOT NULL DEFAULT '',
+	stat_obs CHAR(1) NOT NULL DEFAULT '',
+	wlasciciel INT NOT NULL DEFAULT 0,
+	nabywca INT NOT NULL DEFAULT 0,
+	platnik INT NOT NULL DEFAULT 0,
+	doradca_1 INT NOT NULL DEFAULT 0,
+	doradca_2 INT NOT NULL DEFAULT 0,
+	time_rej DATETIME NULL,
+	prac_rej INT NOT NULL DEFAULT 0
+);
+
+-- pozycje zlecenia (w toku): stawka to kod stawki z SRV_STAWKI
+CREATE TABLE SRV_ZLEC_DET (
+	zlecenie INT NOT NULL DEFAULT 0,
+	kod VARCHAR(20) NOT NULL DEFAULT '',
+	opis VARCHAR(250) NOT NULL DEFAULT '',
+	jedn_miary VARCHAR(10) NOT NULL DEFAULT '',
+	typ_oper CHAR(1) NOT NULL DEFAULT '',
+	stat_hd VARCHAR(2) NOT NULL DEFAULT '',
+	ilosc DECIMAL(12,3) NOT NULL DEFAULT 0,
+	cenas DECIMAL(12,2) NOT NULL DEFAULT 0,
+	waluta_s VARCHAR(3) NOT NULL DEFAULT 'PLN',
+	cenar DECIMAL(12,2) NOT NULL DEFAULT 0,
+	waluta_r VARCHAR(3) NOT NULL DEFAULT 'PLN',
+	stawka VARCHAR(20) NOT NULL DEFAULT '',
+	stawka_m DECIMAL(12,2) NOT NULL DEFAULT 0,
+	rbg DECIMAL(12,3) NOT NULL DEFAULT 0,
+	mech_1 INT NOT NULL DEFAULT 0, mech_2 INT NOT NULL DEFAULT 0, mech_3 INT NOT NULL DEFAULT 0, mech_4 INT NOT NULL DEFAULT 0, mech_5 INT NOT NULL DEFAULT 0,
+	udzial_1 DECIMAL(6,2) NOT NULL DEFAULT 0, udzial_2 DECIMAL(6,2) NOT NULL DEFAULT 0, udzial_3 DECIMAL(6,2) NOT NULL DEFAULT 0, udzial_4 DECIMAL(6,2) NOT NULL DEFAULT 0, udzial_5 DECIMAL(6,2) NOT NULL DEFAULT 0
+);
+
+CREATE TABLE SRV_FAKTURY (
+	fak_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+	rodzaj VARCHAR(10) NOT NULL DEFAULT '',
+	faktura INT NOT NULL DEFAULT 0,
+	rok INT NOT NULL DEFAULT 0,
+	opis VARCHAR(40) NOT NULL DEFAULT '',
+	opis_dod VARCHAR(250) NOT NULL DEFAULT '',
+	data DATE NULL,
+	time_rej DATETIME NULL,
+	serwis INT NOT NULL DEFAULT 0,
+	zlecenie INT NOT NULL DEFAULT 0,
+	pozycja INT NOT NULL DEFAULT 0,
+	nabywca INT NOT NULL DEFAULT 0,
+	wartosc DECIMAL(12,2) NOT NULL DEFAULT 0,
+	vat DECIMAL(12,2) NOT NULL DEFAULT 0,
+	waluta VARCHAR(3) NOT NULL DEFAULT 'PLN',
+	kurs DECIMAL(10,4) NOT NULL DEFAULT 1,
+	wart_u DECIMAL(12,2) NOT NULL DEFAULT 0,
+	wart_m DECIMAL(12,2) NOT NULL DEFAULT 0,
+	wart_obc DECIMAL(12,2) NOT NULL DEFAULT 0
+);
+
+-- pozycje faktur: indeks<>0 to materiał, stawka to kwota, kod_stawki kod z SRV_STAWKI
+CREATE TABLE SRV_OBROTY (
+	fak_id INT NOT NULL DEFAULT 0,
+	data DATE NULL,
+	time_rej DATETIME NULL,
+	licz_porz INT NOT NULL DEFAULT 0,
+	kod VARCHAR(20) NOT NULL DEFAULT '',
+	opis VARCHAR(250) NOT NULL DEFAULT '',
+	indeks INT NOT NULL DEFAULT 0,
+	jedn_miary VARCHAR(10) NOT NULL DEFAULT '',
+	typ_oper CHAR(1) NOT NULL DEFAULT '',
+	stat_hd VARCHAR(2) NOT NULL DEFAULT '',
+	ilosc DECIMAL(12,3) NOT NULL DEFAULT 0,
+	cenas DECIMAL(12,2) NOT NULL DEFAULT 0,
+	waluta_s VARCHAR(3) NOT NULL DEFAULT 'PLN',
+	cena_pln DECIMAL(12,2) NOT NULL DEFAULT 0,
+	cenar DECIMAL(12,2) NOT NULL DEFAULT 0,
+	waluta_r VARCHAR(3) NOT NULL DEFAULT 'PLN',
+	cenaz DECIMAL(12,2) NOT NULL DEFAULT 0,
+	stawka DECIMAL(12,2) NOT NULL DEFAULT 0,
+	kod_stawki VARCHAR(20) NOT NULL DEFAULT '',
+	stawka_m DECIMAL(12,2) NOT NULL DEFAULT 0,
+	rbg DECIMAL(12,3) NOT NULL DEFAULT 0,
+	mech_1 INT NOT NULL DEFAULT 0, mech_2 INT NOT NULL DEFAULT 0, mech_3 INT NOT NULL DEFAULT 0, mech_4 INT NOT NULL DEFAULT 0, mech_5 INT NOT NULL DEFAULT 0,
+	udzial_1 DECIMAL(6,2) NOT NULL DEFAULT 0, udzial_2 DECIMAL(6,2) NOT NULL DEFAULT 0, udzial_3 DECIMAL(6,2) NOT NULL DEFAULT 0, udzial_4 DECIMAL(6,2) NOT NULL DEFAULT 0, udzial_5 DECIMAL(6,2) NOT NULL DEFAULT 0
+);
+
+-- udzial: procent obrotu dla mechanika przy danej stawce
+CREATE TABLE SRV_STAWKI (
+	kod VARCHAR(20) NOT NULL PRIMARY KEY,
+	udzial DECIMAL(6,2) NOT NULL DEFAULT 0
+);
+
+-- zegar czasu pracy: wpis otwarty ma data_stop wcześniejszą niż data_start
+CREATE TABLE SRV_RTC (
+	status VARCHAR(3) NOT NULL DEFAULT '',
+	zlecenie INT NOT NULL DEFAULT 0,
+	czynnosc INT NOT NULL DEFAULT 0,
+	mechanik INT NOT NULL DEFAULT 0,
+	data_start DATETIME NULL,
+	data_stop DATETIME NOT NULL DEFAULT '1900-01-01 00:00:00',
+	time_rej DATETIME NULL,
+	prac_rej INT NOT NULL DEFAULT 0,
+	time_upd DATETIME NULL,
+	prac_upd INT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE MGZ_DEPOZYTY (
+	dep_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+	kod_prod VARCHAR(20) NOT NULL DEFAULT '',
+	status VARCHAR(3) NOT NULL DEFAULT '',
+	data DATE NULL,
+	nazwa VARCHAR(100) NOT NULL DEFAULT '',
+	ilosc DECIMAL(12,3) NOT NULL DEFAULT 0,
+	lokal VARCHAR(20) NOT NULL DEFAULT '',
+	magazyn VARCHAR(10) NOT NULL DEFAULT ''
+);
