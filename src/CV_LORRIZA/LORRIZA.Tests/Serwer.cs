@@ -123,6 +123,13 @@ namespace CV_LORRIZA.Tests
 			}
 		}
 
+		// treść znacznika odpowiedzi: raporty HTML stoją w niej wprost, więc to nie jest XML
+		public static string Pole(string odp, string znacznik)
+		{
+			int od = odp.IndexOf("<" + znacznik + ">") + znacznik.Length + 2;
+			return odp.Substring(od, odp.LastIndexOf("</" + znacznik + ">") - od);
+		}
+
 		// teksty komórek wiersza <tr> tabeli HTML, w którym stoi dany tekst
 		public static string[] Wiersz(string html, string tekst)
 		{
