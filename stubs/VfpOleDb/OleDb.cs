@@ -13,7 +13,7 @@ namespace System.Data.OleDb
 {
 	public class OleDbConnection
 	{
-		public string DataSource = "";
+		internal string DataSource = "";
 		public ConnectionState State = ConnectionState.Closed;
 
 		public OleDbConnection(string connectionString)
@@ -43,7 +43,7 @@ namespace System.Data.OleDb
 
 	public class OleDbParameterCollection
 	{
-		public List<object> Values = new List<object>();
+		internal List<object> Values = new List<object>();
 
 		public void AddWithValue(string name, object value)
 		{
@@ -78,12 +78,8 @@ namespace System.Data.OleDb
 			}
 			Regex like = new Regex("^" + Regex.Escape(Parameters.Values[0].ToString()).Replace("%", ".*").Replace("_", ".") + "$", RegexOptions.Singleline);
 			string[] columns = m.Groups[1].Value.Split(',').Select(c => c.Trim()).ToArray();
-			List<Dictionary<string, object>> rows = Dbf.Read(file).Where(r => like.IsMatch(r[m.Groups[3].Value].ToString())).ToList();
-			if (columns.Length != 1 || columns[0] != "*")
-			{
-				rows = rows.Select(r => columns.ToDictionary(c => c, c => r[c], StringComparer.OrdinalIgnoreCase)).ToList();
-			}
-			return new OleDbDataReader(rows);
+			return new OleDbDataReader(Dbf.Read(file).Where(r => like.IsMatch(r[m.Groups[3].Value].ToString()))
+				.Select(r => columns.ToDictionary(c => c, c => r[c], StringComparer.OrdinalIgnoreCase)).ToList());
 		}
 	}
 
@@ -92,7 +88,7 @@ namespace System.Data.OleDb
 		private readonly List<Dictionary<string, object>> rows;
 		private int current = -1;
 
-		public OleDbDataReader(List<Dictionary<string, object>> result)
+		internal OleDbDataReader(List<Dictionary<string, object>> result)
 		{
 			rows = result;
 		}
@@ -153,10 +149,6 @@ namespace System.Data.OleDb
 					return s.Trim().Length == 0 ? 0m : decimal.Parse(s.Trim(), CultureInfo.InvariantCulture);
 				case 'I':
 					return BitConverter.ToInt32(b, at);
-				case 'L':
-					return "TtYy".Contains(s[0]);
-				case 'D':
-					return s.Trim().Length == 0 ? DBNull.Value : DateTime.ParseExact(s, "yyyyMMdd", CultureInfo.InvariantCulture);
 				default:
 					return s.TrimEnd();
 			}

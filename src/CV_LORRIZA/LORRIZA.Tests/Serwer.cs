@@ -66,7 +66,6 @@ namespace CV_LORRIZA.Tests
 			{
 				WorkingDirectory = Folder,
 				RedirectStandardOutput = true,
-				RedirectStandardInput = true,
 				UseShellExecute = false,
 			};
 			psi.Environment["LC_ALL"] = "C.UTF-8";
