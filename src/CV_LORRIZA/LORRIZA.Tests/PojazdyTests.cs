@@ -34,6 +34,8 @@ namespace CV_LORRIZA.Tests
 			Assert.Equal("Opony letnie", a.Element("DEP_NAZWA").Value);
 			Assert.Equal("2026-11-03", a.Element("DEP_DATA").Value);
 			Assert.Equal("R7", a.Element("DEP_LOK").Value);
+
+			Assert.Equal("0", XElement.Parse(serwer.CvImg("ZLECENIE", "KR10001")).Element("Answer").Element("ZLECENIE").Value);
 		}
 
 		[Fact]
@@ -49,6 +51,10 @@ namespace CV_LORRIZA.Tests
 			Assert.Equal("ASTRA", a.Element("MODEL").Value);
 			Assert.Equal("0", a.Element("DEP_ID").Value);
 
+			a = XElement.Parse(serwer.Post(Serwer.Urzadzenie + "RODZAJ=NUM.REJ.&WARTOSC=GD123&PRACOWNIK=Jan")).Element("Answer");
+			Assert.Equal("102", a.Element("POZYCJA").Value);
+			Assert.Equal("", a.Element("NAZWISKO").Value);
+
 			a = XElement.Parse(serwer.CvImg("NUM.REJ.", "GD#ZFANUMREJ00000103")).Element("Answer");
 			Assert.Equal("103", a.Element("POZYCJA").Value);
 			Assert.Equal("GD99999", a.Element("NR_REJ").Value);
@@ -61,6 +67,7 @@ namespace CV_LORRIZA.Tests
 			string test = "<CV_IMG><Order>TEST</Order><Answer><POZYCJA>0</POZYCJA></Answer></CV_IMG>";
 			Assert.Equal(test, serwer.Post("API=CV_IMG&MAC=aa:bb:cc:dd:ee:99&USER=7&RODZAJ=NUM.REJ.&WARTOSC=GD&PRACOWNIK=7"));
 			Assert.Equal(test, serwer.Post("API=CV_IMG&MAC=&USER=8&RODZAJ=NUM.REJ.&WARTOSC=GD&PRACOWNIK=8"));
+			Assert.Equal(test, serwer.Post(Serwer.Urzadzenie + "RODZAJ&WARTOSC=GD&PRACOWNIK=7"));
 		}
 
 		[Fact]

@@ -32,6 +32,8 @@ namespace CV_LORRIZA.Tests
 			Assert.Equal(new[] { "1", "Robocizna", "2.0", "150.00", "300.00", "", "" }, Serwer.Wiersz(html, "Robocizna"));
 			Assert.Equal(new[] { "2", "Filtr oleju", "1.0", "45.50", "", "45.50", "" }, Serwer.Wiersz(html, "Filtr oleju"));
 			Assert.Equal(new[] { "", "RAZEM", "", "", "300.00", "45.50", "" }, Serwer.Wiersz(html, "RAZEM"));
+
+			Assert.Equal("0", Serwer.Pole(serwer.CvImg("HISTORIA", "PO20001"), "POZYCJA"));
 		}
 
 		[Fact]
@@ -58,6 +60,8 @@ namespace CV_LORRIZA.Tests
 			Assert.Equal(new[] { "", "W toku", "-5.000", "-500.00", "-150.00" }, Serwer.Wiersz(okres, "\"Red\""));
 			Assert.Equal(new[] { "", "RAZEM", "", "", "-78.00" }, Serwer.Wiersz(okres, "LightGreen"));
 			Assert.Equal(new[] { "", "W toku", "5.000", "500.00", "150.00" }, Serwer.Wiersz(poprzedni, "Yellow"));
+
+			Assert.Equal("", Serwer.Pole(serwer.CvImg("OBROT", "Ewa"), "OBROT"));
 		}
 	}
 }

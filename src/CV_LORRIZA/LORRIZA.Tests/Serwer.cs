@@ -21,7 +21,7 @@ namespace CV_LORRIZA.Tests
 		public const string Urzadzenie = "API=CV_IMG&MAC=aa:bb:cc:dd:ee:01&USER=7&";
 		public readonly string Folder = Directory.CreateTempSubdirectory("lorriza_").FullName;
 		private readonly Process proc;
-		private readonly SemaphoreSlim gotowy = new SemaphoreSlim(0);
+		private readonly ManualResetEventSlim gotowy = new ManualResetEventSlim();
 		private readonly StringBuilder wyjscie = new StringBuilder();
 		private readonly HttpClient http = new HttpClient();
 		private readonly string adres;
@@ -78,14 +78,14 @@ namespace CV_LORRIZA.Tests
 				}
 				if (e.Data != null && e.Data.Contains("czekam na zapytania"))
 				{
-					gotowy.Release();
+					gotowy.Set();
 				}
 			};
 			proc.BeginOutputReadLine();
 			http.DefaultRequestHeaders.ConnectionClose = true;
 		}
 
-		// serwer zatrzymuje i wznawia nasłuch po każdej odpowiedzi: wysyłam dopiero po "czekam na zapytania"
+		// wysyłam dopiero po pierwszym "czekam na zapytania": od tej chwili serwer nasłuchuje bez przerwy
 		public string Post(string body)
 		{
 			if (!gotowy.Wait(TimeSpan.FromSeconds(30)))

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace CV_LORRIZA.Tests
@@ -76,6 +77,12 @@ namespace CV_LORRIZA.Tests
 
 			Assert.Equal(Odpowiedz(2, "OBCY"), Typ("60145678"));
 			Assert.StartsWith("601456789 [", File.ReadAllText(Path.Combine(serwer.Folder, "resp", "slican.txt")));
+		}
+
+		[Fact]
+		public void Rownoczesne_polaczenia_wszystkie_odebrane()
+		{
+			Parallel.For(0, 200, new ParallelOptions { MaxDegreeOfParallelism = 4 }, i => Assert.Equal(Odpowiedz(2, "OBCY"), Typ("60145678")));
 		}
 	}
 }

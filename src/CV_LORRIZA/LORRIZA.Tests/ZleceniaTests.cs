@@ -38,11 +38,12 @@ namespace CV_LORRIZA.Tests
 		[Fact]
 		public void Wiadomosc_zapisana_a_niepelna_odrzucona()
 		{
-			Assert.Contains("<RESPONSE>WIADOMOSC PRZEKAZANO</RESPONSE>", serwer.CvImg("SMS", "KOD#7#M4A#8#1001#Auto gotowe, proszę o fakturę"));
-			Assert.Equal("KOD|7|M4A|8|1001", Serwer.Scalar("SELECT CONCAT_WS('|', zrodlo, nadawca, grupa, adresat, zlecenie) FROM CV_CHATS WHERE tresc='Auto gotowe, proszę o fakturę'"));
+			Assert.Contains("<RESPONSE>WIADOMOSC PRZEKAZANO</RESPONSE>", serwer.CvImg("SMS", "KOD#7#M4A#8#1001#Auto #2 gotowe, rabat=10%, proszę o fakturę"));
+			Assert.Equal("KOD|7|M4A|8|1001", Serwer.Scalar("SELECT CONCAT_WS('|', zrodlo, nadawca, grupa, adresat, zlecenie) FROM CV_CHATS WHERE tresc='Auto #2 gotowe, rabat=10%, proszę o fakturę'"));
 
 			Assert.Contains("<RESPONSE>BLAD TRANSMISJI</RESPONSE>", serwer.CvImg("SMS", "KOD#7#M4A#8#Bez zlecenia"));
-			Assert.Equal("0", Serwer.Scalar("SELECT COUNT(*) FROM CV_CHATS WHERE tresc LIKE 'Bez zlecenia%'"));
+			Assert.Contains("<RESPONSE>BLAD TRANSMISJI</RESPONSE>", serwer.CvImg("SMS", "KOD#Jan#M4A#8#1001#Bez nadawcy"));
+			Assert.Equal("0", Serwer.Scalar("SELECT COUNT(*) FROM CV_CHATS WHERE tresc LIKE 'Bez %'"));
 		}
 
 		[Fact]
@@ -66,6 +67,9 @@ namespace CV_LORRIZA.Tests
 			Assert.Contains("Adam Mazur", html);
 			Assert.DoesNotContain("Inna sprawa", html);
 			Assert.Contains("wpisów: <font color=\"red\">3</font>", html);
+
+			serwer.CvImg("SMS", "KOD#7#KOD#8#4002#<b>Pilne</b> klocki");
+			Assert.Contains("</br>&lt;b&gt;Pilne&lt;/b&gt; klocki</br>", Serwer.Pole(serwer.CvImg("KOMUNIKATOR", "4002"), "KOMUNIKATOR"));
 		}
 	}
 }

@@ -422,7 +422,6 @@ namespace CV_LORRIZA
                         Console.WriteLine(DateTime.Now.ToString() + " - nieznane źródło - nie odesłano odpowiedzi...");
                         break;
                 }
-				listener.Stop();
 			}
 			if (!tmp_ok)
 			{
@@ -536,7 +535,7 @@ namespace CV_LORRIZA
 				chk = true;
 			}
 			// Sprawdzam czy dane pasują do pracownika
-			if (!chk && rek_par["check_imei"].ToString() == "TAK" && found_prac[0]["mac_imei"].ToString().ToUpper() != mc_imei)
+			if (!chk && (rek_par == null || rek_par["check_imei"].ToString() == "TAK") && found_prac[0]["mac_imei"].ToString().ToUpper() != mc_imei)
 			{
 				chk = true;
 			}
@@ -564,19 +563,19 @@ namespace CV_LORRIZA
 
 				for (int i = 0; i < input.Length; i++)
 				{
-					string[] FORM_par = input[i].Split('=');
-					if (FORM_par[0] == "RODZAJ")
+					string[] FORM_par = input[i].Split('=', 2);
+					if (FORM_par[0] == "RODZAJ" && FORM_par.Length > 1)
 					{
 						req_typ = FORM_par[1];
 					}
-					if (FORM_par[0] == "WARTOSC")
+					if (FORM_par[0] == "WARTOSC" && FORM_par.Length > 1)
 					{
 						req_typ_det = FORM_par[1];
 						req_typ_det = FORM_par[1].Replace("'", "`");
 					}
-					if (FORM_par[0] == "PRACOWNIK")
+					if (FORM_par[0] == "PRACOWNIK" && FORM_par.Length > 1)
 					{
-						req_prac = Convert.ToInt32(FORM_par[1]);
+						int.TryParse(FORM_par[1], out req_prac);
 					}
 				}
 				//*** WSTĘPNA OBSŁUGA ZAPYTAŃ
@@ -594,7 +593,8 @@ namespace CV_LORRIZA
 						Cqry += "LEFT JOIN SRV_POJAZDY tp ON tp.pozycja=tz.pozycja ";
 						Cqry += "LEFT JOIN CV_PRA tpr ON tpr.kod=" + req_prac + " ";
 						Cqry += "LEFT JOIN MGZ_DEPOZYTY td ON td.dep_id=(SELECT dep_id FROM MGZ_DEPOZYTY WHERE BINARY kod_prod=BINARY tp.nr_rej AND status='AKT' ORDER BY dep_id DESC LIMIT 1) ";
-						Cqry += "WHERE tz.zlecenie=" + Convert.ToInt32(req_typ_det) + " ";
+						int.TryParse(req_typ_det, out int zlec_nr);
+						Cqry += "WHERE tz.zlecenie=" + zlec_nr + " ";
 						break;
 					case "NUM.REJ.":
 						// sprawdzam czy w parametrze jest także VIN (po znaku #)
@@ -661,14 +661,11 @@ namespace CV_LORRIZA
 						string txt = "";
 						//display_id#sender_id#recipient_m4a#recipient_id#sq_grupa#txt
 						string[] sms_par = req_typ_det.Split('#');
-						if (sms_par.Length >= 6)
+						if (sms_par.Length >= 6 && int.TryParse(sms_par[1], out sender_id) && int.TryParse(sms_par[3], out recipient_id) && int.TryParse(sms_par[4], out sq_grupa))
 						{
 							display_id = sms_par[0];
-							sender_id = Convert.ToInt32(sms_par[1]);
 							recipient_m4a = sms_par[2];
-							recipient_id = Convert.ToInt32(sms_par[3]);
-							sq_grupa = Convert.ToInt32(sms_par[4]);
-							txt = sms_par[5];
+							txt = string.Join("#", sms_par, 5, sms_par.Length - 5);
 
 							Cqry = "INSERT INTO CV_CHATS (time_rej, nadawca, grupa, adresat, tresc, time_rec, zrodlo, zlecenie) VALUES (";
 							Cqry += "'" + DateTime.Now.ToString() + "', " + sender_id.ToString() + ", @grupa, ";
@@ -687,10 +684,11 @@ namespace CV_LORRIZA
 					case "HISTORIA":
 						Cqry = "SELECT tp.pozycja, tp.marka, tp.model, tp.nr_nadwoz, tp.nr_rej ";
 						Cqry += "FROM SRV_POJAZDY tp ";
-						Cqry += "WHERE pozycja=" + Convert.ToInt32(req_typ_det);
+						int.TryParse(req_typ_det, out int poz_nr);
+						Cqry += "WHERE pozycja=" + poz_nr;
 						break;
 					case "OBROT":
-						int prc_kod = Convert.ToInt32(req_typ_det);
+						int.TryParse(req_typ_det, out int prc_kod);
 						Cqry = "SELECT tp.kod, tp.imie, tp.nazwisko, tp.mac_imei ";
 						Cqry += "FROM CV_PRA tp ";
 						Cqry += "WHERE tp.kod=" + prc_kod;
@@ -998,9 +996,13 @@ namespace CV_LORRIZA
 						if (Conn.State == ConnectionState.Open)
 						{
 							Cmd.ExecuteNonQuery();
+							outp += "<RESPONSE>WIADOMOSC PRZEKAZANO</RESPONSE>";
+						}
+						else
+						{
+							outp += "<RESPONSE>BLAD TRANSMISJI</RESPONSE>";
 						}
 						Conn.Close();
-						outp += "<RESPONSE>WIADOMOSC PRZEKAZANO</RESPONSE>";
 					}
 					else
 					{
@@ -2557,7 +2559,7 @@ namespace CV_LORRIZA
 				string rec2 = w["grupa"].ToString();
 				string imie1 = w["imie"].ToString();
 				string naz1 = w["nazwisko"].ToString();
-				string c1 = w["tresc"].ToString();
+				string c1 = WebUtility.HtmlEncode(w["tresc"].ToString());
 				int z1 = Convert.ToInt32(w["zlecenie"]);
 				string mech_SRV = w["mechanik_SRV"].ToString();
 				string nadawca = imie1 + " " + naz1;
