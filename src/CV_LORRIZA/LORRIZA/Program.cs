@@ -316,8 +316,7 @@ namespace CV_LORRIZA
 			zap_linia("START --------------------", 0);
 			//*** ---------
 			Uri url = new Uri(address);
-            string[] pf = new[] { address };
-            HttpListener(pf);
+            HttpListener(new[] { address });
             
             Console.ReadKey(true);
         }
@@ -570,7 +569,6 @@ namespace CV_LORRIZA
 					}
 					if (FORM_par[0] == "WARTOSC" && FORM_par.Length > 1)
 					{
-						req_typ_det = FORM_par[1];
 						req_typ_det = FORM_par[1].Replace("'", "`");
 					}
 					if (FORM_par[0] == "PRACOWNIK" && FORM_par.Length > 1)
@@ -1317,7 +1315,6 @@ namespace CV_LORRIZA
 		}
 		private static string send_one_fak(MySqlConnection sc, int fid, DateTime dt, DateTime tr, decimal kst)
 		{
-			string json = "";
 			string flt = "RZ";
 			string Cqry = "SELECT licz_porz, kod, opis, indeks, ilosc, cenar, waluta_r, cenaz FROM SRV_OBROTY WHERE fak_id=" + fid.ToString() + " AND data='" + dt.ToShortDateString() + "' AND time_rej='" + tr.ToString() + "' ORDER BY licz_porz";
 			MySqlDataAdapter Ada = new MySqlDataAdapter(Cqry, sc);
@@ -1384,9 +1381,7 @@ namespace CV_LORRIZA
 			lp += "<td width=\"70\"><div align=\"right\"><font class=\"ws9\">" + ("RZ".Contains(flt) ? sr.ToString("0.00") : "") + "</font></div></td>";
 			lp += "<td width=\"70\"><div align=\"right\"><font class=\"ws9\">" + (flt == "Z" ? sz.ToString("0.00") : "") + "</font></div></td>";
 			lp += "</tr>";
-			json += lp;
-
-			return json;
+			return lp;
 		}
 		private static string send_one_prac(MySqlConnection sc, int prc, string prco, DateTime d1, DateTime d2)
 		{
@@ -2006,8 +2001,7 @@ namespace CV_LORRIZA
 					}
 				}
 			}
-			DataTable tb_copy = tb_rewrite.Copy();
-			o.tab_zam = tb_copy;
+			o.tab_zam = tb_rewrite.Copy();
 			DataTable tb_zlec_tok = new DataTable();
 			int p_rok = dt2.Year;
 			int p_mies = dt2.Month;
@@ -2358,8 +2352,7 @@ namespace CV_LORRIZA
 						}
 					}
 				}
-				DataTable tb_copy2 = tb_rewrite.Copy();
-				o.tab_tok = tb_copy2;
+				o.tab_tok = tb_rewrite.Copy();
 			}
 			return o;
 		}
@@ -2672,8 +2665,6 @@ namespace CV_LORRIZA
 			for (int i = 0; i < tbh.Rows.Count; i++)
 			{
 				DataRow rw = tbh.Rows[i];
-				int pozycja = 0;
-				int.TryParse(rw["zlecenie"].ToString(), out pozycja);
 				zlec = 0;
 				int.TryParse(rw["zlecenie"].ToString(), out zlec);
 				DateTime dat = DateTime.MinValue;
@@ -2720,7 +2711,7 @@ namespace CV_LORRIZA
 				}
 				else
 				{
-					r1["zlecenie"] = pozycja;
+					r1["zlecenie"] = zlec;
 					r1["czas"] = (decimal)czas;
 					tb_grp.Rows.Add(r1);
 				}
@@ -2751,7 +2742,6 @@ namespace CV_LORRIZA
 			for (int i = 0; i < tb_grp.Rows.Count; i++)
 			{
 				DataRow rw = tb_grp.Rows[i];
-				int pozycja = Convert.ToInt32(rw["zlecenie"]);
 				zlec = 0;
 				int.TryParse(rw["zlecenie"].ToString(), out zlec);
 				decimal czas = Convert.ToDecimal(rw["czas"]);
@@ -2772,30 +2762,26 @@ namespace CV_LORRIZA
 		}
 		private static double licz_h(DateTime d1, DateTime d2)
 		{
-			double ret = (d2 - d1).TotalHours;
-
-			return ret;
+			return (d2 - d1).TotalHours;
 		}
 		//*** ---------
 		private static string send_prac_rtc(MySqlConnection sc, int prc, int zlc, string tpz)
 		{
 			string str = "";
-			int prcd = prc;
 			if (sc.State != ConnectionState.Open)
 			{
 				str = "NIEUDANE POŁĄCZENIE";
 			}
 			else
 			{
-				int zlcd = zlc;
-				bool isOfs = zlcd.ToString("000000").Substring(0, 3) == "999";
+				bool isOfs = zlc.ToString("000000").Substring(0, 3) == "999";
 				string status = "";
 				string stat_ob = "";
 				if (!isOfs)
 				{
 					MySqlCommand Cmd= new MySqlCommand("SELECT status, stat_obs " +
 														"FROM SRV_ZLECENIA " +
-														"WHERE zlecenie=" + zlcd, sc);
+														"WHERE zlecenie=" + zlc, sc);
 					MySqlDataReader Rdr = Cmd.ExecuteReader();
 					if (Rdr.Read())
 					{
@@ -2807,21 +2793,21 @@ namespace CV_LORRIZA
 				}
 				if (!isOfs && status != "N")
 				{
-					str = "Zlecenie " + zlcd + " jest nieaktywne";
+					str = "Zlecenie " + zlc + " jest nieaktywne";
 				}
 				else if (!isOfs && stat_ob == "Z")
 				{
-					str = updat_rtc(sc, prcd, zlcd, 99);
+					str = updat_rtc(sc, prc, zlc, 99);
 				}
 				else
 				{
 					if (!isOfs && stat_ob != "O")
 					{
 						MySqlCommand Cmd2 = new MySqlCommand("UPDATE SRV_ZLECENIA SET stat_obs='O' " +
-															"WHERE zlecenie=" + zlcd, sc);
+															"WHERE zlecenie=" + zlc, sc);
 						Cmd2.ExecuteNonQuery();
 					}
-					str = updat_rtc(sc, prcd, zlcd, 0);
+					str = updat_rtc(sc, prc, zlc, 0);
 				}
 			}
 			Console.WriteLine(str);
@@ -2847,7 +2833,6 @@ namespace CV_LORRIZA
 				Cqry += "AND DATE(data_start)<>DATE(NOW()) ";
 				Cmd= new MySqlCommand(Cqry, sc);
 				int iilen = 0;
-				iilen = 0;
 				try
 				{
 					iilen = Convert.ToInt32(Cmd.ExecuteScalar());
@@ -2861,7 +2846,6 @@ namespace CV_LORRIZA
 				Cqry += "AND DATE(data_start)=DATE(NOW()) ";
 				Cmd= new MySqlCommand(Cqry, sc);
 				int cfile = 0;
-				cfile = 0;
 				try
 				{
 					cfile = Convert.ToInt32(Cmd.ExecuteScalar());
@@ -3062,8 +3046,7 @@ namespace CV_LORRIZA
 				for (int i = 0; i < tb1.Rows.Count; i++)
 				{
 					string col_n = tb1.Rows[i]["klucz"].ToString();
-					Type col_t = Type.GetType("System.String");
-					tbo.Columns.Add(col_n, col_t);
+					tbo.Columns.Add(col_n, typeof(string));
 				}
 				tab = tbo.NewRow();
 				for (int i = 0; i < tb1.Rows.Count; i++)
