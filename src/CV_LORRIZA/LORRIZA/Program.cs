@@ -68,8 +68,8 @@ namespace CV_LORRIZA
 			// --------------------------------------
 			//adres lokalny naszego serwera
 			string app_path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-			var App_config_FileStream = Path.Combine(app_path, "app_lorriza.config");
-			var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = App_config_FileStream }, ConfigurationUserLevel.None);
+			var App_config_File = Path.Combine(app_path, "app_lorriza.config");
+			var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = App_config_File }, ConfigurationUserLevel.None);
 
 			bool do_save = false;
 			try
@@ -371,7 +371,7 @@ namespace CV_LORRIZA
 				string typ_req = "";
 				string input_nr = "";
 				string[] FORM_data = sr.Split('&');
-				string data2 = "";
+				string mc_imei = "";
 				int USER_ID = 0;
 				for (int i = 0; i < FORM_data.Length; i++)
 				{
@@ -389,7 +389,7 @@ namespace CV_LORRIZA
 					}
 					if (FORM_data[i].Contains("MAC") && FORM_data[i].Length > 4)
 					{
-						data2 = FORM_data[i].Substring(4).ToUpper();
+						mc_imei = FORM_data[i].Substring(4).ToUpper();
 					}
 					if (FORM_data[i].Contains("USER") && FORM_data[i].Length > 5)
 					{
@@ -415,7 +415,7 @@ namespace CV_LORRIZA
 						req_slican(input_nr);
 						break;
 					case "CV_IMG":
-						req_cv_img(FORM_data, data2, USER_ID);
+						req_cv_img(FORM_data, mc_imei, USER_ID);
 						break;
                     default:
                         Console.WriteLine(DateTime.Now.ToString() + " - nieznane źródło - nie odesłano odpowiedzi...");
@@ -1212,8 +1212,8 @@ namespace CV_LORRIZA
 		//*********************
 		private static string send_one_poj(MySqlConnection sc, int pz, string nrn, string nrr, string ops)
 		{
-			int DAYS_AGO = 48;
-			DateTime d = DateTime.Now.AddMonths(-DAYS_AGO);
+			int MONTHS_AGO = 48;
+			DateTime d = DateTime.Now.AddMonths(-MONTHS_AGO);
 			// wydania z faktur...
 			string Cqry = "SELECT tf.fak_id, tf.data, tf.time_rej, tf.rodzaj, tf.faktura, tf.rok, tf.opis, tf.nabywca, tf.zlecenie, tf.wartosc, tf.vat, tf.waluta, tf.wart_u, tf.wart_m, tf.wart_obc, ";
 			Cqry += "tz.data AS zlec_data, tz.licznik ";
@@ -2358,7 +2358,7 @@ namespace CV_LORRIZA
 		}
 		private static string add_one_zlec(DataTable tbp, int zl, int stat, bool add)
 		{
-			string json = "";
+			string str = "";
 			DataRow[] found = tbp.Select("zlecenie=" + zl.ToString());
 			if (found.Length == 0)
 			{
@@ -2378,26 +2378,26 @@ namespace CV_LORRIZA
 			catch { }
 			if (add)
 			{
-				json += "</br>";
+				str += "</br>";
 				if (stat == 0)
 				{
-					json += "Faktura: " + id_doc + " z dnia: " + dat.ToShortDateString();
+					str += "Faktura: " + id_doc + " z dnia: " + dat.ToShortDateString();
 				}
 			}
 			//*****
 			if (add)
 			{
-				json += "<table>";
-				json += "<thead>";
-				json += "<tr valign=\"top\" style=\"height: 1px;\" bgcolor=\"Gray\" >";
-				json += "<td><div align=\"center\"><font class=\"ws9\">Lp.</font></div></td>";
-				json += "<td><div align=\"center\"><font class=\"ws9\">Opis</font></div></td>";
-				json += "<td><div align=\"center\"><font class=\"ws9\">rbg</font></div></td>";
-				json += "<td><div align=\"center\"><font class=\"ws9\">obrót detal</font></div></td>";
-				json += "<td><div align=\"center\"><font class=\"ws9\">obrót netto</font></div></td>";
-				json += "</tr>";
-				json += "</thead>";
-				json += "<tbody>";
+				str += "<table>";
+				str += "<thead>";
+				str += "<tr valign=\"top\" style=\"height: 1px;\" bgcolor=\"Gray\" >";
+				str += "<td><div align=\"center\"><font class=\"ws9\">Lp.</font></div></td>";
+				str += "<td><div align=\"center\"><font class=\"ws9\">Opis</font></div></td>";
+				str += "<td><div align=\"center\"><font class=\"ws9\">rbg</font></div></td>";
+				str += "<td><div align=\"center\"><font class=\"ws9\">obrót detal</font></div></td>";
+				str += "<td><div align=\"center\"><font class=\"ws9\">obrót netto</font></div></td>";
+				str += "</tr>";
+				str += "</thead>";
+				str += "<tbody>";
 			}
 			int k = 0;
 			int l = found.Length;
@@ -2437,38 +2437,38 @@ namespace CV_LORRIZA
 				sr += odt_rea;
 				if (add)
 				{
-					json += "<tr valign=\"top\" style=\"height: 1px;\" bgcolor=\"WhiteSmoke\" >";
-					json += "<td width=\"30\"><div align=\"right\"><font class=\"ws9\">" + (++k) + "</font></div></td>";
-					json += "<td width=\"600\"><font class=\"ws9\">" + opis + "</font></td>";
-					json += "<td width=\"50\"><div align=\"right\"><font class=\"ws9\">" + il.ToString("0.0") + "</font></div></td>";
-					json += "<td width=\"70\"><div align=\"right\"><font class=\"ws9\">" + odt_det.ToString("0.00") + "</font></div></td>";
-					json += "<td width=\"70\"><div align=\"right\"><font class=\"ws9\">" + odt_rea.ToString("0.00") + "</font></div></td>";
-					json += "</tr>";
+					str += "<tr valign=\"top\" style=\"height: 1px;\" bgcolor=\"WhiteSmoke\" >";
+					str += "<td width=\"30\"><div align=\"right\"><font class=\"ws9\">" + (++k) + "</font></div></td>";
+					str += "<td width=\"600\"><font class=\"ws9\">" + opis + "</font></td>";
+					str += "<td width=\"50\"><div align=\"right\"><font class=\"ws9\">" + il.ToString("0.0") + "</font></div></td>";
+					str += "<td width=\"70\"><div align=\"right\"><font class=\"ws9\">" + odt_det.ToString("0.00") + "</font></div></td>";
+					str += "<td width=\"70\"><div align=\"right\"><font class=\"ws9\">" + odt_rea.ToString("0.00") + "</font></div></td>";
+					str += "</tr>";
 				}
 			}
 			if (add)
 			{
 				if (stat == 0)
 				{
-					json += "<tr valign=\"top\" style=\"height: 1px;\" bgcolor=\"LightGray\" >";
+					str += "<tr valign=\"top\" style=\"height: 1px;\" bgcolor=\"LightGray\" >";
 				}
 				else
 				{
-					json += "<tr valign=\"top\" style=\"height: 1px;\" bgcolor=\"Yellow\" >";
+					str += "<tr valign=\"top\" style=\"height: 1px;\" bgcolor=\"Yellow\" >";
 				}
-				json += "<td width=\"30\"><div align=\"right\"><font class=\"ws9\"></font></div></td>";
-				json += "<td width=\"600\"><div align=\"right\"><font class=\"ws9\">RAZEM</font></div></td>";
-				json += "<td width=\"50\"><div align=\"right\"><font class=\"ws9\">" + ssl.ToString("0.0") + "</font></div></td>";
-				json += "<td width=\"70\"><div align=\"right\"><font class=\"ws9\">" + su.ToString("0.00") + "</font></div></td>";
-				json += "<td width=\"70\"><div align=\"right\"><font class=\"ws9\">" + sr.ToString("0.00") + "</font></div></td>";
-				json += "</tr>";
-				json += "</tbody>";
-				json += "</br>";
-				json += "</table>";
-				json += "</br>";
+				str += "<td width=\"30\"><div align=\"right\"><font class=\"ws9\"></font></div></td>";
+				str += "<td width=\"600\"><div align=\"right\"><font class=\"ws9\">RAZEM</font></div></td>";
+				str += "<td width=\"50\"><div align=\"right\"><font class=\"ws9\">" + ssl.ToString("0.0") + "</font></div></td>";
+				str += "<td width=\"70\"><div align=\"right\"><font class=\"ws9\">" + su.ToString("0.00") + "</font></div></td>";
+				str += "<td width=\"70\"><div align=\"right\"><font class=\"ws9\">" + sr.ToString("0.00") + "</font></div></td>";
+				str += "</tr>";
+				str += "</tbody>";
+				str += "</br>";
+				str += "</table>";
+				str += "</br>";
 			}
 
-			return json;
+			return str;
 		}
 		private static string send_prac_chats(MySqlConnection sc, int prac, int zlec, string ops, DateTime dat)
 		{
@@ -2845,10 +2845,10 @@ namespace CV_LORRIZA
 				Cqry += "AND data_stop<data_start ";
 				Cqry += "AND DATE(data_start)=DATE(NOW()) ";
 				Cmd= new MySqlCommand(Cqry, sc);
-				int cfile = 0;
+				int ilen_praca = 0;
 				try
 				{
-					cfile = Convert.ToInt32(Cmd.ExecuteScalar());
+					ilen_praca = Convert.ToInt32(Cmd.ExecuteScalar());
 				}
 				catch { }
 				//*** nalezy uzupelnic end w razie koniecznosci 
@@ -2867,7 +2867,7 @@ namespace CV_LORRIZA
 				}
 				//***
 				//*** TEST wylogowania z pracy ***
-				if (kdz == 999000 && cfile > 0)
+				if (kdz == 999000 && ilen_praca > 0)
 				{
 					Cqry = "UPDATE SRV_RTC SET ";
 					Cqry += "status='OLD', ";
@@ -2900,7 +2900,7 @@ namespace CV_LORRIZA
 					// ***
 					if (ilen == 0)
 					{
-						if (kdz != 999000 && cfile == 0)
+						if (kdz != 999000 && ilen_praca == 0)
 						{
 							Cqry = "INSERT INTO SRV_RTC (status, zlecenie, czynnosc, mechanik, data_start, time_rej, prac_rej) VALUES (";
 							Cqry += "'AKT', 999000, 0, " + kdm + ", '" + dtime + "', '" + dtime + "', " + kdm + ")";
@@ -2988,10 +2988,10 @@ namespace CV_LORRIZA
 		private static string Decrypt(string cipherString, bool useHashing, string key)
 		{
 			byte[] keyArray;
-			byte[] toEncryptArray;
+			byte[] toDecryptArray;
 			try
 			{
-				toEncryptArray = Convert.FromBase64String(cipherString);
+				toDecryptArray = Convert.FromBase64String(cipherString);
 			}
 			catch
 			{
@@ -3016,7 +3016,7 @@ namespace CV_LORRIZA
 			ICryptoTransform cTransform = tdes.CreateDecryptor();
 			try
 			{
-				byte[] resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
+				byte[] resultArray = cTransform.TransformFinalBlock(toDecryptArray, 0, toDecryptArray.Length);
 				tdes.Clear();
 				return Encoding.UTF8.GetString(resultArray);
 			}
